@@ -19,8 +19,6 @@ using Newtonsoft.Json.Converters;
 using Newtonsoft.Json.Linq;
 using System.Net.Security;
 using PelvaRia.Entity;
-using PelvaRia.DAL;
-using PelvaRia.Common;
 using System.Management;
 #endregion
 

@@ -147,7 +147,6 @@ namespace PelvaRia
 
                             }
                             strLog = string.Format("{0};Order Type:{1};Print Date:{2}", strLog, invoiceType, DateTime.Now.ToString("G"));
-                            strLog = string.Format("{0};Order Type:{1};Print Date:{2}", strLog, invoiceType, DateTime.Now.ToString("G"));
                             bool printResult = PrintReportDetails(reportName, dtHeader, dtDetails, "");
                             // The order is marked printed only when printing returned true. The
                             // result of the update call becomes the logged result.

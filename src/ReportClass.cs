@@ -57,6 +57,7 @@ namespace PelvaRia
                     printDoc.PrinterSettings.PaperSizes.Add(new PaperSize("Custome Size 1", GetPixFrmMM(241, 1), GetPixFrmMM(140, 2)));
                     printDoc.DefaultPageSettings.Landscape = false;
                 }
+                printDoc.DefaultPageSettings.PaperSize = printDoc.PrinterSettings.PaperSizes[printDoc.PrinterSettings.PaperSizes.Count - 1];
                  
                 printDoc.PrintPage += new PrintPageEventHandler(PrintPage);
                  
@@ -84,6 +85,7 @@ namespace PelvaRia
             else
             {
                 printDoc.PrinterSettings.PaperSizes.Add(new PaperSize("Custome Size 1", GetPixFrmMM(78, 1), GetPixFrmMM(61, 2)));
+                printDoc.DefaultPageSettings.PaperSize = printDoc.PrinterSettings.PaperSizes[printDoc.PrinterSettings.PaperSizes.Count - 1];
                 printDoc.DefaultPageSettings.Landscape = false;
                 printDoc.PrintPage += new PrintPageEventHandler(PrintPage);
                 printDoc.Print();

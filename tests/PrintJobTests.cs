@@ -190,6 +190,7 @@ namespace PelvaRia.Tests
             DataRow label = bll.GetReportDetailsList("P4001").Rows[0];
             Assert.Equal("123456", label["SalesOrderNo6"]);
             Assert.Equal("Harbor", label["CustName7"]);
+            Assert.IsType<byte[]>(label["QRcode"]);
             Assert.StartsWith("采购部Tel:", (string)bll.GetReportHeader("P7001").Rows[0]["purchaseTel"]);
             Assert.Equal("", bll.GetReportHeader("P7002").Rows[0]["developTel"]);
             bll.GetReportHeader("P2002");

@@ -86,6 +86,8 @@ namespace PelvaRia.Tests
             for (int wait = 0; wait < 60 && pages.Length < count; wait++)
             {
                 Thread.Sleep(500);
+                if (!Directory.Exists(folder))
+                    continue;
                 pages = Directory.GetFiles(folder, "*job_*.pdf")
                     .Where(pdf => int.Parse(Regex.Match(pdf, @"job_(\d+)\.pdf$").Groups[1].Value) > afterJob)
                     .Select(pdf => File.ReadAllText(pdf)).Where(text => text.TrimEnd().EndsWith("%%EOF")).ToArray();

@@ -148,8 +148,9 @@ namespace PelvaRia
                             }
                             strLog = string.Format("{0};Order Type:{1};Print Date:{2}", strLog, invoiceType, DateTime.Now.ToString("G"));
                             bool printResult = PrintReportDetails(reportName, dtHeader, dtDetails, "");
+                            result = printResult;
                             // The order is marked printed only when printing returned true. The
-                            // result of the update call becomes the logged result.
+                            // result of printing, or else of the update call, is the logged result.
                             if (printResult)
                             {
                                 rptBll.HttpURL = entity.UpdateStatusURL;
@@ -178,8 +179,8 @@ namespace PelvaRia
         private bool PrintReportDetails(string reportName, DataTable dtHeader, DataTable dtDetails, string printerName)
         {
             bool result = true;
-            // The finally block nulls the viewer, so every order gets a new viewer with no data
-            // sources left from the previous one.
+            // The finally block disposes and nulls the viewer, so every order gets a new viewer
+            // with no data sources left from the previous one.
             if (this.rptViewer == null)
             {
                 this.rptViewer = new Microsoft.Reporting.WinForms.ReportViewer();
@@ -261,7 +262,7 @@ namespace PelvaRia
                        
                     }
                     else {
-                        MessageBox.Show(string.Format("The data {0} is wrong, please correct it.", dtDetails.Rows[0]["Details"].ToString()));
+                        LogHelper.WriteLog(string.Format("The data {0} is wrong, please correct it.", dtDetails.Rows[0]["Details"].ToString()));
                     }
                    
                 }
@@ -320,6 +321,7 @@ namespace PelvaRia
             }
             finally
             {
+                this.rptViewer.Dispose();
                 this.rptViewer = null;
             }
             return result;

@@ -167,8 +167,8 @@ namespace PelvaRia
         private static void PrintPage(object sender, PrintPageEventArgs ev)
         {
             // The page is stretched to the full page bounds, ignoring the printer margins.
-            Metafile pageImage = new Metafile(m_streams[m_currentPageIndex]);
-            ev.Graphics.DrawImage(pageImage, new Rectangle(0, 0, ev.PageBounds.Width, ev.PageBounds.Height));
+            using (Metafile pageImage = new Metafile(m_streams[m_currentPageIndex]))
+                ev.Graphics.DrawImage(pageImage, new Rectangle(0, 0, ev.PageBounds.Width, ev.PageBounds.Height));
 
             m_currentPageIndex++;
             // Printing continues until every rendered stream has been drawn once.
@@ -183,13 +183,13 @@ namespace PelvaRia
             {
                 if (lengthType == 1)
                 {
-                    // 3.7795... is 96 / 25.4, the pixels per millimetre at 96 dpi: 297 mm gives
-                    // 1123 and 210 mm gives 794.
-                    PixLength = (int)Math.Round(3.779527559055f * mmLength);
+                    // 3.937... is 100 / 25.4, since PaperSize takes hundredths of an inch: 297 mm
+                    // gives 1169 and 210 mm gives 827.
+                    PixLength = (int)Math.Round(3.937007874016f * mmLength);
                 }
                 else
                 {
-                    PixLength = (int)Math.Round(3.779527559055f * mmLength);
+                    PixLength = (int)Math.Round(3.937007874016f * mmLength);
                 }
 
             }

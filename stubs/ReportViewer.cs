@@ -13,7 +13,7 @@ namespace Microsoft.Reporting.WinForms
 {
     public delegate Stream CreateStreamCallback(string name, string extension, Encoding encoding, string mimeType, bool willSeek);
 
-    public class ReportViewer
+    public class ReportViewer : System.ComponentModel.Component
     {
         private readonly LocalReport localReport = new LocalReport();
 

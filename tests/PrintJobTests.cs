@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using PelvaRia.BLL;
 using PelvaRia.Entity;
@@ -109,8 +110,8 @@ namespace PelvaRia.Tests
                 Assert.Single(Regex.Matches(line, "Order Type:").Cast<Match>());
             }
             // Six labels of 78 x 61 mm, four notes of 241 x 140 mm and the purchase order of 297 x
-            // 210 mm turned by Landscape, in the 96-dpi pixels of GetPixFrmMM read as 1/100 inch.
-            string[] expected = Enumerable.Repeat("212 166", 6).Concat(new[] { "571 808" }).Concat(Enumerable.Repeat("655 380", 4)).ToArray();
+            // 210 mm turned by Landscape.
+            string[] expected = Enumerable.Repeat("221 172", 6).Concat(new[] { "595 841" }).Concat(Enumerable.Repeat("683 396", 4)).ToArray();
             Assert.Equal(expected, PageSizes(lastJob, 11));
         }
 
@@ -156,7 +157,7 @@ namespace PelvaRia.Tests
         }
 
         [Fact]
-        public void FailingAndUnreportedOrdersStayUnmarkedAndThePassGoesOn()
+        public async Task FailingAndUnreportedOrdersStayUnmarkedAndThePassGoesOn()
         {
             StartService(data =>
             {
@@ -164,11 +165,18 @@ namespace PelvaRia.Tests
                     new JProperty("custom_name", "Sand"), new JProperty("custom_phone", "B-1"), new JProperty("saleOrderId", "1001"),
                     new JProperty("printType", "0"), new JProperty("list", new JArray(new JObject())));
                 data["queues"]["PC01"] = new JArray("P0000", "P1000", "P1001");
+                data["orders"]["P4002"] = data["orders"]["P4001"].DeepClone();
+                data["orders"]["P4002"]["list"][0]["detail"] = "abc";
+                data["queues"]["PC01-Label"] = new JArray("P4002");
             });
-            RunPasses();
+            // A label order with bad Details is logged, not held up by a message box.
+            Task pass = Task.Run(() => RunPasses());
+            Assert.Same(pass, await Task.WhenAny(pass, Task.Delay(TimeSpan.FromMinutes(1))));
+            Assert.Contains(LogLines(), l => l.Contains("The data abc is wrong"));
             Assert.Contains(LogLines(), l => l.Contains("PrintID:P0000") && l.EndsWith("Print Result:Failed"));
             Assert.DoesNotContain("P0000", server.Printed);
-            // Type 10 has no report, so it is not printed.
+            // Type 10 has no report, so it is not printed, and is logged as failed.
+            Assert.Contains(LogLines(), l => l.Contains("PrintID:P1000;") && l.EndsWith("Print Result:Failed"));
             Assert.DoesNotContain("P1000", server.Printed);
             Assert.Contains("P1001", server.Printed);
         }

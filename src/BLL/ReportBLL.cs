@@ -115,7 +115,8 @@ namespace PelvaRia.BLL
                 dr["QRCodeText"] = dataJson["QRcode"].ToString();
                 // The QR image is stored as BMP bytes. QRCodeText is kept too, so type 4 detail
                 // rows can draw the same code.
-                dr["QRCode"] = ImageToBytes(GetQRCode(dataJson["QRcode"].ToString()), ImageFormat.Bmp);
+                using (Image qrImage = GetQRCode(dataJson["QRcode"].ToString()))
+                    dr["QRCode"] = ImageToBytes(qrImage, ImageFormat.Bmp);
 
                 var str = dataJson["delivering_warehouse"].ToString();
 
@@ -255,7 +256,8 @@ namespace PelvaRia.BLL
 
                             string strQRText = DTReportHeader.Rows[0]["QRCodeText"].ToString();
                             // Each label row carries its own copy of the header QR image.
-                            dr["QRcode"] = ImageToBytes(GetQRCode(strQRText), ImageFormat.Bmp);
+                            using (Image qrImage = GetQRCode(strQRText))
+                                dr["QRcode"] = ImageToBytes(qrImage, ImageFormat.Bmp);
                             dr["Batch"] = varProduct["batch"].ToString();
                         }
                         else
@@ -496,7 +498,8 @@ namespace PelvaRia.BLL
             request.UserAgent = "MSIE 7.0; Windows NT 5.1";
             byte[] postData = Encoding.UTF8.GetBytes(postDataStr);
             request.ContentLength = postData.Length;
-            request.GetRequestStream().Write(postData, 0, postData.Length);
+            using (Stream requestStream = request.GetRequestStream())
+                requestStream.Write(postData, 0, postData.Length);
             ServicePointManager.DefaultConnectionLimit = 200;
             // GetResponse throws WebException on a timeout or an error status. The body is never
             // read, so the method returns true whenever no exception occurs.
@@ -793,7 +796,8 @@ namespace PelvaRia.BLL
             request.UserAgent = "MSIE 7.0; Windows NT 5.1";
             byte[] postData = Encoding.UTF8.GetBytes(postDataStr);
             request.ContentLength = postData.Length;
-            request.GetRequestStream().Write(postData, 0, postData.Length);
+            using (Stream requestStream = request.GetRequestStream())
+                requestStream.Write(postData, 0, postData.Length);
             ServicePointManager.DefaultConnectionLimit = 200;
             HttpWebResponse response = (HttpWebResponse)request.GetResponse();
             request = null;

@@ -49,12 +49,12 @@ namespace PelvaRia
             {
                 if (invoiceType == 7)
                 {
-                    printDoc.PrinterSettings.PaperSizes.Add(new PaperSize("Custome Size 1", GetPixFrmMM(297, 1), GetPixFrmMM(210, 2)));
+                    printDoc.PrinterSettings.PaperSizes.Add(new PaperSize("Custome Size 1", GetHundredthsOfInchFromMM(297, 1), GetHundredthsOfInchFromMM(210, 2)));
                     printDoc.DefaultPageSettings.Landscape = true;
                 }
                 else
                 {
-                    printDoc.PrinterSettings.PaperSizes.Add(new PaperSize("Custome Size 1", GetPixFrmMM(241, 1), GetPixFrmMM(140, 2)));
+                    printDoc.PrinterSettings.PaperSizes.Add(new PaperSize("Custome Size 1", GetHundredthsOfInchFromMM(241, 1), GetHundredthsOfInchFromMM(140, 2)));
                     printDoc.DefaultPageSettings.Landscape = false;
                 }
                 printDoc.DefaultPageSettings.PaperSize = printDoc.PrinterSettings.PaperSizes[printDoc.PrinterSettings.PaperSizes.Count - 1];
@@ -84,7 +84,7 @@ namespace PelvaRia
             }
             else
             {
-                printDoc.PrinterSettings.PaperSizes.Add(new PaperSize("Custome Size 1", GetPixFrmMM(78, 1), GetPixFrmMM(61, 2)));
+                printDoc.PrinterSettings.PaperSizes.Add(new PaperSize("Custome Size 1", GetHundredthsOfInchFromMM(78, 1), GetHundredthsOfInchFromMM(61, 2)));
                 printDoc.DefaultPageSettings.PaperSize = printDoc.PrinterSettings.PaperSizes[printDoc.PrinterSettings.PaperSizes.Count - 1];
                 printDoc.DefaultPageSettings.Landscape = false;
                 printDoc.PrintPage += new PrintPageEventHandler(PrintPage);
@@ -175,26 +175,22 @@ namespace PelvaRia
             ev.HasMorePages = (m_currentPageIndex < m_streams.Count);
         }
 
-        private static int GetPixFrmMM(int mmLength, int lengthType)
+        private static int GetHundredthsOfInchFromMM(int mmLength, int lengthType)
         {
-            int PixLength = 0;
+            int hundredthsLength = 0;
 
-            using (Graphics Grf = Graphics.FromHwnd(IntPtr.Zero))
+            if (lengthType == 1)
             {
-                if (lengthType == 1)
-                {
-                    // 3.937... is 100 / 25.4, since PaperSize takes hundredths of an inch: 297 mm
-                    // gives 1169 and 210 mm gives 827.
-                    PixLength = (int)Math.Round(3.937007874016f * mmLength);
-                }
-                else
-                {
-                    PixLength = (int)Math.Round(3.937007874016f * mmLength);
-                }
-
+                // 3.937... is 100 / 25.4, since PaperSize takes hundredths of an inch: 297 mm
+                // gives 1169 and 210 mm gives 827.
+                hundredthsLength = (int)Math.Round(3.937007874016f * mmLength);
+            }
+            else
+            {
+                hundredthsLength = (int)Math.Round(3.937007874016f * mmLength);
             }
 
-            return PixLength;
+            return hundredthsLength;
         }
 
     }

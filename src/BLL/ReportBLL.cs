@@ -659,8 +659,7 @@ namespace PelvaRia.BLL
                     else
                         sMD5 += bhash.ToString("X");
                 }
-                string tmp = sMD5.ToLower();
-                return tmp;
+                return sMD5.ToLower();
 
             }
             catch
@@ -677,67 +676,64 @@ namespace PelvaRia.BLL
         {
             ReportParameterEntity rep = new ReportParameterEntity();
 
-            QRCodeEncoder qRCodeEncoder = new QRCodeEncoder();
-            string cbQRCodeEncodeMode = "Byte";
-            if (cbQRCodeEncodeMode == "Byte")
+            QRCodeEncoder qrCodeEncoder = new QRCodeEncoder();
+            string encodeMode = "Byte";
+            if (encodeMode == "Byte")
             {
-                qRCodeEncoder.QRCodeEncodeMode = QRCodeEncoder.ENCODE_MODE.BYTE;
+                qrCodeEncoder.QRCodeEncodeMode = QRCodeEncoder.ENCODE_MODE.BYTE;
             }
-            else if (cbQRCodeEncodeMode == "AlphaNumeric")
+            else if (encodeMode == "AlphaNumeric")
             {
-                qRCodeEncoder.QRCodeEncodeMode = QRCodeEncoder.ENCODE_MODE.ALPHA_NUMERIC;
+                qrCodeEncoder.QRCodeEncodeMode = QRCodeEncoder.ENCODE_MODE.ALPHA_NUMERIC;
             }
-            else if (cbQRCodeEncodeMode == "Numeric")
+            else if (encodeMode == "Numeric")
             {
-                qRCodeEncoder.QRCodeEncodeMode = QRCodeEncoder.ENCODE_MODE.NUMERIC;
+                qrCodeEncoder.QRCodeEncodeMode = QRCodeEncoder.ENCODE_MODE.NUMERIC;
             }
             // Each QR module is 4 pixels. For example, a version 1 code, which is 21 modules wide,
             // is 84 pixels plus any border the encoder adds.
-            int nQRCodeScale = Convert.ToInt16("4");
-            qRCodeEncoder.QRCodeScale = nQRCodeScale;
-            int nQRCodeVersion = rep.QRCodeVersion;
-            qRCodeEncoder.QRCodeVersion = nQRCodeVersion;
+            qrCodeEncoder.QRCodeScale = 4;
+            qrCodeEncoder.QRCodeVersion = rep.QRCodeVersion;
             // A letter other than L, M, Q or H leaves the encoder's default correction level.
-            string cbQRCodeErrorCorrect = rep.QRCodeErrorCorrect;
-            if (cbQRCodeErrorCorrect == "L")
+            string errorCorrect = rep.QRCodeErrorCorrect;
+            if (errorCorrect == "L")
             {
-                qRCodeEncoder.QRCodeErrorCorrect = QRCodeEncoder.ERROR_CORRECTION.L;
+                qrCodeEncoder.QRCodeErrorCorrect = QRCodeEncoder.ERROR_CORRECTION.L;
             }
-            else if (cbQRCodeErrorCorrect == "M")
+            else if (errorCorrect == "M")
             {
-                qRCodeEncoder.QRCodeErrorCorrect = QRCodeEncoder.ERROR_CORRECTION.M;
+                qrCodeEncoder.QRCodeErrorCorrect = QRCodeEncoder.ERROR_CORRECTION.M;
             }
-            else if (cbQRCodeErrorCorrect == "Q")
+            else if (errorCorrect == "Q")
             {
-                qRCodeEncoder.QRCodeErrorCorrect = QRCodeEncoder.ERROR_CORRECTION.Q;
+                qrCodeEncoder.QRCodeErrorCorrect = QRCodeEncoder.ERROR_CORRECTION.Q;
             }
-            else if (cbQRCodeErrorCorrect == "H")
+            else if (errorCorrect == "H")
             {
-                qRCodeEncoder.QRCodeErrorCorrect = QRCodeEncoder.ERROR_CORRECTION.H;
+                qrCodeEncoder.QRCodeErrorCorrect = QRCodeEncoder.ERROR_CORRECTION.H;
             }
 
             //返回图片文件
-            Image image = qRCodeEncoder.Encode(qrCodeText);
-            return image;
+            return qrCodeEncoder.Encode(qrCodeText);
         }
 
         /// <summary>
         /// Image转换成Byte[];
         /// </summary>
         /// <param name="imageFormat"></param>
-        /// <param name="Image"></param>
+        /// <param name="image"></param>
         /// <returns></returns>
-        private byte[] ImageToBytes(Image Image, ImageFormat imageFormat)
+        private byte[] ImageToBytes(Image image, ImageFormat imageFormat)
         {
             // A null image gives null rather than an empty array.
-            if (Image == null)
+            if (image == null)
             {
                 return null;
             }
             byte[] data = null;
             using (MemoryStream ms = new MemoryStream())
             {
-                using (Bitmap bitmap = new Bitmap(Image))
+                using (Bitmap bitmap = new Bitmap(image))
                 {
                     bitmap.Save(ms, imageFormat);
                     // The stream must be rewound after Save, or Read copies nothing.
@@ -781,7 +777,7 @@ namespace PelvaRia.BLL
             // Both values are inserted as they are, so '&', '=' or '+' in rcode would change the
             // fields the server reads. This request sends no token header.
             string postDataStr = string.Format("idcode={0}&rcode={1}", CPUID, rcode);
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(strURL); ;
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(strURL);
             if (strURL.Substring(0, 8) == "https://")
             {
                 Console.WriteLine("\r\nhttps.");

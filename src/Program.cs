@@ -11,9 +11,7 @@ namespace PelvaRia
         [STAThread]
         static void Main()
         {
-            string[] applicationName = new string[] { Application.ProductName };
-
-            SingleProcess.Singling(applicationName);
+            SingleProcess.Singling(new string[] { Application.ProductName });
             // Both calls must come before the first window is created, which Application.Run does
             // next.
             Application.EnableVisualStyles();
